@@ -172,8 +172,8 @@ public class WpdHandler
         var deviceId = parameters?.GetProperty("deviceId").GetString()
             ?? throw new Exception("deviceId is required");
 
-        // The device object is assigned before Open is called.
-        _device = new PortableDevice();
+        // The device object is kept only once Open has succeeded, so a failed open blocks no later one.
+        var device = new PortableDevice();
 
         var clientInfo = (IPortableDeviceValues)new PortableDeviceValues();
 
@@ -217,7 +217,8 @@ public class WpdHandler
         };
         clientInfo.SetUnsignedIntegerValue(ref access, 0xC0000000);
 
-        _device.Open(deviceId, clientInfo);
+        device.Open(deviceId, clientInfo);
+        _device = device;
         _connectedDeviceId = deviceId;
 
         return new { success = true, deviceId };
