@@ -172,7 +172,7 @@ public class WpdHandler
         var deviceId = parameters?.GetProperty("deviceId").GetString()
             ?? throw new Exception("deviceId is required");
 
-        // The device object is kept only once Open has succeeded, so a failed open blocks no later one.
+        // The device object is kept only once Open has succeeded.
         var device = new PortableDevice();
 
         var clientInfo = (IPortableDeviceValues)new PortableDeviceValues();
