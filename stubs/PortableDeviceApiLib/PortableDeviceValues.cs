@@ -45,9 +45,12 @@ public class PortableDeviceValues : IPortableDeviceValues
     /// <summary>The COMException WPD throws for a key, device or field that is not there.</summary>
     internal static COMException NotFound() => new("Element not found.", unchecked((int)0x80070490));
 
+    private int IndexOf(_tagpropertykey key) =>
+        _values.FindIndex(v => v.Key.fmtid == key.fmtid && v.Key.pid == key.pid);
+
     internal void Set(_tagpropertykey key, ushort vt, object value)
     {
-        var index = _values.FindIndex(v => v.Key.fmtid == key.fmtid && v.Key.pid == key.pid);
+        var index = IndexOf(key);
         if (index >= 0)
             _values[index] = (key, vt, value);
         else
@@ -56,10 +59,8 @@ public class PortableDeviceValues : IPortableDeviceValues
 
     internal T Get<T>(_tagpropertykey key)
     {
-        foreach (var v in _values)
-            if (v.Key.fmtid == key.fmtid && v.Key.pid == key.pid)
-                return (T)v.Value;
-        throw NotFound();
+        var index = IndexOf(key);
+        return index >= 0 ? (T)_values[index].Value : throw NotFound();
     }
 
     internal void SetErrorValue(_tagpropertykey key, int hr) => Set(key, VT_ERROR, hr);
