@@ -343,12 +343,12 @@ public class WpdHandler
         var initHrKey = new _tagpropertykey
         {
             fmtid = new Guid("f0422a9c-5dc8-4440-b5bd-5df28835658a"),
-            pid = 4
+            pid = 1003
         };
         int initHr = 0;
         // A missing init HRESULT counts as success. Only a present non-zero value aborts before a
         // transfer context is read.
-        try { initResults.GetSignedIntegerValue(ref initHrKey, out initHr); } catch { }
+        try { initResults.GetErrorValue(ref initHrKey, out initHr); } catch { }
         if (initHr != 0)
         {
             throw new Exception($"WPD data-read init failed: HRESULT 0x{initHr:X8} ({propDump})");
@@ -380,6 +380,13 @@ public class WpdHandler
         var outStream = new MemoryStream();
         try
         {
+            // End data transfer
+            var endValues = (IPortableDeviceValues)new PortableDeviceValues();
+            var mtpExtEnd = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
+            endValues.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtEnd);
+            endValues.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_END_DATA_TRANSFER);
+            var endCtxKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT);
+            endValues.SetStringValue(ref endCtxKey, context);
             uint totalRead = 0;
             uint read;
             do
@@ -398,7 +405,10 @@ public class WpdHandler
                 byte[] readBuf = new byte[bufSize];
                 readValues.SetBufferValue(ref dataBlobKey, ref readBuf[0], bufSize);
 
-                _device.SendCommand(0, readValues, out var readResults);
+                IPortableDeviceValues readResults;
+                // A read that throws still ends the transfer, so the device leaves its data phase.
+                try { _device.SendCommand(0, readValues, out readResults); }
+                catch { try { _device.SendCommand(0, endValues, out _); } catch { } throw; }
 
                 read = 0;
                 var readKeyT = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_READ);
@@ -438,13 +448,6 @@ public class WpdHandler
             if (totalSize > 0 && totalRead < totalSize)
                 System.Console.Error.WriteLine($"[WPD] op=0x{opCode:X4} truncated: read {totalRead} of {totalSize} bytes");
 
-            // End data transfer
-            var endValues = (IPortableDeviceValues)new PortableDeviceValues();
-            var mtpExtEnd = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
-            endValues.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtEnd);
-            endValues.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_END_DATA_TRANSFER);
-            var endCtxKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT);
-            endValues.SetStringValue(ref endCtxKey, context);
             // End-data-transfer is always sent once the loop exits, including an early break. The
             // response code is taken from its result, not from the init result.
             _device.SendCommand(0, endValues, out var endResults);
@@ -513,6 +516,14 @@ public class WpdHandler
         var bufSizeKeyW = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPTIMAL_TRANSFER_BUFFER_SIZE);
         initResults.GetUnsignedIntegerValue(ref bufSizeKeyW, out var bufSize);
 
+        // End data transfer
+        var endValues = (IPortableDeviceValues)new PortableDeviceValues();
+        var mtpExtEndW = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
+        endValues.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtEndW);
+        endValues.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_END_DATA_TRANSFER);
+        var endCtxKeyW = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT);
+        endValues.SetStringValue(ref endCtxKeyW, context);
+
         // Send data in OPTIMAL_TRANSFER_BUFFER_SIZE chunks; each chunk is
         // passed as a blob.
         int offset = 0;
@@ -535,17 +546,12 @@ public class WpdHandler
             var numBytesKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_TO_WRITE);
             writeChunks.SetUnsignedIntegerValue(ref numBytesKey, (uint)chunkSize);
 
-            _device.SendCommand(0, writeChunks, out var writeChunksRsp);
+            // A chunk that throws still ends the transfer, so the device leaves its data phase.
+            try { _device.SendCommand(0, writeChunks, out var writeChunksRsp); }
+            catch { try { _device.SendCommand(0, endValues, out _); } catch { } throw; }
             offset += chunkSize;
         }
 
-        // End data transfer
-        var endValues = (IPortableDeviceValues)new PortableDeviceValues();
-        var mtpExtEndW = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
-        endValues.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtEndW);
-        endValues.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_END_DATA_TRANSFER);
-        var endCtxKeyW = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT);
-        endValues.SetStringValue(ref endCtxKeyW, context);
         _device.SendCommand(0, endValues, out var endResults);
 
         var respKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_RESPONSE_CODE);

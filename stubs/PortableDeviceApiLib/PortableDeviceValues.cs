@@ -24,7 +24,6 @@ public interface IPortableDeviceValues
     void GetStringValue(ref _tagpropertykey key, out string pValue);
     void SetUnsignedIntegerValue(ref _tagpropertykey key, uint Value);
     void GetUnsignedIntegerValue(ref _tagpropertykey key, out uint pValue);
-    void GetSignedIntegerValue(ref _tagpropertykey key, out int pValue);
     void SetGuidValue(ref _tagpropertykey key, ref Guid Value);
     void GetGuidValue(ref _tagpropertykey key, out Guid pValue);
     void GetErrorValue(ref _tagpropertykey key, out int pValue);
@@ -69,7 +68,6 @@ public class PortableDeviceValues : IPortableDeviceValues
     public void GetStringValue(ref _tagpropertykey key, out string pValue) => pValue = Get<string>(key);
     public void SetUnsignedIntegerValue(ref _tagpropertykey key, uint Value) => Set(key, VT_UI4, Value);
     public void GetUnsignedIntegerValue(ref _tagpropertykey key, out uint pValue) => pValue = Get<uint>(key);
-    public void GetSignedIntegerValue(ref _tagpropertykey key, out int pValue) => pValue = Get<int>(key);
     public void SetGuidValue(ref _tagpropertykey key, ref Guid Value) => Set(key, VT_CLSID, Value);
     public void GetGuidValue(ref _tagpropertykey key, out Guid pValue) => pValue = Get<Guid>(key);
     public void GetErrorValue(ref _tagpropertykey key, out int pValue) => pValue = Get<int>(key);
