@@ -340,15 +340,9 @@ public class WpdHandler
             catch { }
         }
 
-        var initHrKey = new _tagpropertykey
-        {
-            fmtid = new Guid("f0422a9c-5dc8-4440-b5bd-5df28835658a"),
-            pid = 1003
-        };
-        int initHr = 0;
         // A missing init HRESULT counts as success. Only a present non-zero value aborts before a
         // transfer context is read.
-        try { initResults.GetErrorValue(ref initHrKey, out initHr); } catch { }
+        int initHr = ReadCommonHresult(initResults);
         if (initHr != 0)
         {
             throw new Exception($"WPD data-read init failed: HRESULT 0x{initHr:X8} ({propDump})");
