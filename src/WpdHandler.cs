@@ -254,8 +254,7 @@ public class WpdHandler
             var mtpExtVendorOps = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
             values.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtVendorOps);
         }
-        // This is the same id as COMMAND_ID_NO_DATA.
-        values.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, 12);
+        values.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_NO_DATA);
         // Write VendorOperationCode (PID 1001) via the VENDOR_OPERATIONS fmtid.
         var opCodeKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
         values.SetUnsignedIntegerValue(ref opCodeKey, opCode);
@@ -584,7 +583,7 @@ public class WpdHandler
         var vendorParams = (IPortableDeviceValues)new PortableDeviceValues();
         var mtpExtVendorOps = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
         vendorParams.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtVendorOps);
-        vendorParams.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, 12); // NO_DATA
+        vendorParams.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_NO_DATA);
         var opCodeKeyV = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
         vendorParams.SetUnsignedIntegerValue(ref opCodeKeyV, 0x1001); // GetDeviceInfo
 
