@@ -30,6 +30,7 @@ public class WpdHandler
         new() { fmtid = new Guid("f0422a9c-5dc8-4440-b5bd-5df28835658a"), pid = 1001 };
     private static _tagpropertykey WPD_PROPERTY_COMMAND_ID =
         new() { fmtid = new Guid("f0422a9c-5dc8-4440-b5bd-5df28835658a"), pid = 1002 };
+    private const uint WPD_PROPERTY_COMMON_HRESULT = 1003;
 
     // WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS (4D545058-...) extension properties
     private const uint WPD_PROPERTY_MTP_EXT_OPERATION_CODE = 1001;
@@ -651,7 +652,7 @@ public class WpdHandler
         var hrKey = new _tagpropertykey
         {
             fmtid = new Guid("f0422a9c-5dc8-4440-b5bd-5df28835658a"),
-            pid = WPD_PROPERTY_MTP_EXT_RESPONSE_CODE
+            pid = WPD_PROPERTY_COMMON_HRESULT
         };
         try
         {
