@@ -405,18 +405,18 @@ public class WpdHandler
                 catch { try { _device.SendCommand(0, endValues, out _); } catch { } throw; }
 
                 read = 0;
-                var readKeyT = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_READ);
-                try { readResults.GetUnsignedIntegerValue(ref readKeyT, out read); } catch { }
+                var bytesReadKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_READ);
+                try { readResults.GetUnsignedIntegerValue(ref bytesReadKey, out read); } catch { }
                 // A zero or missing byte count ends the loop before any blob is read. A reply with
                 // no data still falls through to the end-data-transfer command below.
                 if (read == 0) break;
 
                 uint blobSize = 0;
                 nint blobPtr = IntPtr.Zero;
-                var dataKeyT = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_DATA);
+                var resultDataKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_DATA);
                 try
                 {
-                    readResults.GetBufferValue(ref dataKeyT, out blobPtr, out blobSize);
+                    readResults.GetBufferValue(ref resultDataKey, out blobPtr, out blobSize);
                     var chunk = new byte[read];
                     // Only the reported byte count is copied, not the blob size. Any bytes past it
                     // in the returned blob are dropped.
@@ -492,8 +492,8 @@ public class WpdHandler
         }
         values.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_WITH_DATA_TO_WRITE);
         // Write VendorOperationCode (PID 1001) via the VENDOR_OPERATIONS fmtid.
-        var opCodeKeyW = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
-        values.SetUnsignedIntegerValue(ref opCodeKeyW, opCode);
+        var opCodeKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
+        values.SetUnsignedIntegerValue(ref opCodeKey, opCode);
         var totalSizeKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_TOTAL_DATA_SIZE);
         // The full payload size is declared up front in the init command, before any chunk is
         // sent.
@@ -503,20 +503,20 @@ public class WpdHandler
         _device.SendCommand(0, values, out var initResults);
 
         // Get transfer context (a string) and the optimal buffer size.
-        var ctxKeyW = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT);
+        var ctxKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT);
         // Context and buffer size are read without a guard, so a failed init surfaces as the COM
         // error from these reads.
-        initResults.GetStringValue(ref ctxKeyW, out var context);
-        var bufSizeKeyW = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPTIMAL_TRANSFER_BUFFER_SIZE);
-        initResults.GetUnsignedIntegerValue(ref bufSizeKeyW, out var bufSize);
+        initResults.GetStringValue(ref ctxKey, out var context);
+        var bufSizeKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPTIMAL_TRANSFER_BUFFER_SIZE);
+        initResults.GetUnsignedIntegerValue(ref bufSizeKey, out var bufSize);
 
         // End data transfer
         var endValues = (IPortableDeviceValues)new PortableDeviceValues();
-        var mtpExtEndW = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
-        endValues.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtEndW);
+        var mtpExtEnd = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
+        endValues.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtEnd);
         endValues.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_END_DATA_TRANSFER);
-        var endCtxKeyW = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT);
-        endValues.SetStringValue(ref endCtxKeyW, context);
+        var endCtxKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT);
+        endValues.SetStringValue(ref endCtxKey, context);
 
         // Send data in OPTIMAL_TRANSFER_BUFFER_SIZE chunks; each chunk is
         // passed as a blob.
@@ -585,8 +585,8 @@ public class WpdHandler
         var mtpExtVendorOps = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
         vendorParams.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtVendorOps);
         vendorParams.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_NO_DATA);
-        var opCodeKeyV = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
-        vendorParams.SetUnsignedIntegerValue(ref opCodeKeyV, 0x1001); // GetDeviceInfo
+        var opCodeKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
+        vendorParams.SetUnsignedIntegerValue(ref opCodeKey, 0x1001); // GetDeviceInfo
 
         uint cmdPropCount = 0;
         try { vendorParams.GetCount(out cmdPropCount); } catch { }
@@ -600,9 +600,9 @@ public class WpdHandler
         var vendorHrRaw = ReadCommonHresult(vendorResults);
 
         // Read response code
-        var respKeyD = MtpExtKey(WPD_PROPERTY_MTP_EXT_RESPONSE_CODE);
-        uint responseCodeD = 0;
-        try { vendorResults.GetUnsignedIntegerValue(ref respKeyD, out responseCodeD); } catch { }
+        var respKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_RESPONSE_CODE);
+        uint responseCode = 0;
+        try { vendorResults.GetUnsignedIntegerValue(ref respKey, out responseCode); } catch { }
 
         // Test 3: Count properties on an empty collection
         var emptyValues = (IPortableDeviceValues)new PortableDeviceValues();
@@ -631,7 +631,7 @@ public class WpdHandler
             emptyValuesCount = emptyCount,
             repeatSupportedCommands = new { propCount = repeatPropCount, hr = $"0x{repeatHrRaw:X8}" },
             getSupportedCommands = new { propCount = supPropCount, hr = $"0x{supHrRaw:X8}" },
-            vendorCommand = new { propCount = cmdPropCount, category = catGuid.ToString(), capsPropCount = vendorPropCount, hr = $"0x{vendorHrRaw:X8}", responseCode = $"0x{responseCodeD:X4}" },
+            vendorCommand = new { propCount = cmdPropCount, category = catGuid.ToString(), capsPropCount = vendorPropCount, hr = $"0x{vendorHrRaw:X8}", responseCode = $"0x{responseCode:X4}" },
             capabilitiesProbe = capsCheck
         };
     }
