@@ -251,10 +251,8 @@ public class WpdHandler
         var cmdParams = GetUintArray(parameters, "params");
 
         var values = (IPortableDeviceValues)new PortableDeviceValues();
-        {
-            var mtpExtVendorOps = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
-            values.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtVendorOps);
-        }
+        var mtpExtVendorOps = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
+        values.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref mtpExtVendorOps);
         values.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_NO_DATA);
         // Write VendorOperationCode (PID 1001) via the VENDOR_OPERATIONS fmtid.
         var opCodeKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
@@ -309,10 +307,8 @@ public class WpdHandler
             maxDataSize = maxDataEl.GetUInt32();
 
         var values = (IPortableDeviceValues)new PortableDeviceValues();
-        {
-            var commandCategory = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
-            values.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref commandCategory);
-        }
+        var commandCategory = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
+        values.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref commandCategory);
         values.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_WITH_DATA_TO_READ);
         // Write VendorOperationCode (PID 1001) via the VENDOR_OPERATIONS fmtid.
         var opCodeKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
@@ -440,7 +436,7 @@ public class WpdHandler
             // Truncation goes to stderr only. The call still returns normally with the partial
             // data.
             if (totalSize > 0 && totalRead < totalSize)
-                System.Console.Error.WriteLine($"[WPD] op=0x{opCode:X4} truncated: read {totalRead} of {totalSize} bytes");
+                Console.Error.WriteLine($"[WPD] op=0x{opCode:X4} truncated: read {totalRead} of {totalSize} bytes");
 
             // End-data-transfer is always sent once the loop exits, including an early break. The
             // response code is taken from its result, not from the init result.
@@ -460,7 +456,7 @@ public class WpdHandler
         }
         finally
         {
-            outStream?.Dispose();
+            outStream.Dispose();
         }
     }
 
@@ -486,10 +482,8 @@ public class WpdHandler
         var dataBytes = Convert.FromBase64String(dataBase64);
 
         var values = (IPortableDeviceValues)new PortableDeviceValues();
-        {
-            var commandCategory = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
-            values.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref commandCategory);
-        }
+        var commandCategory = WPD_CATEGORY_MTP_EXT_VENDOR_OPERATIONS;
+        values.SetGuidValue(ref WPD_PROPERTY_COMMAND_CATEGORY, ref commandCategory);
         values.SetUnsignedIntegerValue(ref WPD_PROPERTY_COMMAND_ID, COMMAND_ID_WITH_DATA_TO_WRITE);
         // Write VendorOperationCode (PID 1001) via the VENDOR_OPERATIONS fmtid.
         var opCodeKey = MtpExtKey(WPD_PROPERTY_MTP_EXT_OPERATION_CODE);
@@ -541,7 +535,7 @@ public class WpdHandler
             writeChunks.SetUnsignedIntegerValue(ref numBytesKey, (uint)chunkSize);
 
             // A chunk that throws still ends the transfer, so the device leaves its data phase.
-            try { _device.SendCommand(0, writeChunks, out var writeChunksRsp); }
+            try { _device.SendCommand(0, writeChunks, out _); }
             catch { try { _device.SendCommand(0, endValues, out _); } catch { } throw; }
             offset += chunkSize;
         }
